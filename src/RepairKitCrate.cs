@@ -1,0 +1,24 @@
+using System;
+using UnityEngine;
+using Boo.Lang.Runtime;
+
+[System.Serializable]
+public class RepairKitCrate : MonoBehaviour
+{
+	public virtual void OnCollisionEnter(Collision col)
+	{
+		RepairKitCrate c = this;
+		if (RuntimeServices.ToBool(((DamageHandler)col.transform.root.GetComponent(typeof(DamageHandler)))) && Network.isServer)
+		{
+			col.transform.root.BroadcastMessage("OnGotRepairKit",SendMessageOptions.DontRequireReceiver);
+			c.DestroyThis();
+			this.networkView.RPC("DestroyThis",RPCMode.OthersBuffered);
+		}
+	}
+
+	[RPC]
+	public virtual void DestroyThis()
+	{
+		UnityEngine.Object.Destroy(this.gameObject);
+	}
+}

@@ -1,0 +1,17 @@
+using System;
+using UnityEngine;
+
+[Serializable]
+public class Weapon
+{
+    public string name;
+    public float loadingTime;
+    public int ammo;
+    public Transform bullet;
+    public float muzzleVelocity;
+    public float recoil = 0f;
+    public Transform hardpoint;
+    public float nextShot = 0f;
+    public Transform fireEffect;
+    public AudioClip sound;
+}

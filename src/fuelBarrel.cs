@@ -1,0 +1,24 @@
+using System;
+using UnityEngine;
+using Boo.Lang.Runtime;
+
+[System.Serializable]
+public class fuelBarrel : MonoBehaviour
+{
+	public virtual void OnCollisionEnter(Collision col)
+	{
+		fuelBarrel b = this;
+		if (RuntimeServices.ToBool(((DamageHandler)col.transform.root.GetComponent(typeof(DamageHandler)))) && Network.isServer)
+		{
+			col.transform.root.BroadcastMessage("OnGotFuel",SendMessageOptions.DontRequireReceiver);
+			b.DestroyThis();
+			this.networkView.RPC("DestroyThis",RPCMode.OthersBuffered);
+		}
+	}
+
+	[RPC]
+	public virtual void DestroyThis()
+	{
+		UnityEngine.Object.Destroy(this.gameObject);
+	}
+}
