@@ -39,13 +39,13 @@ public class Deathmatch : MonoBehaviour
 							NetworkView nv = (NetworkView) p.tank.GetComponent(typeof(NetworkView));
 							// The local player's camera is detached directly; remote owners get it
 							// by RPC before their tank is network-destroyed.
-							if (p.gamePlayer == Network.player)
+							if ((NetworkPlayer)p.gamePlayer == Network.player)
 							{
 								p.tank.root.BroadcastMessage("DetachCamera", SendMessageOptions.DontRequireReceiver);
 							}
 							else
 							{
-								nv.RPC("DetachCamera", p.gamePlayer);
+								nv.RPC("DetachCamera", (NetworkPlayer)p.gamePlayer);
 							}
 							Network.Destroy(nv.viewID);
 						}

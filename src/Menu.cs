@@ -15,7 +15,7 @@ public class Menu : MonoBehaviour
 
 	public string playerName = string.Empty;
 
-	public int selectedLevel = 1;
+	public int selectedLevel = 0;
 	public string[] levelNames = new string[] {"Hills"};
 	public string[] tankNames = new string[] {"tank1", "tank2", "tank3"};
 

@@ -6,7 +6,7 @@ public class Player
 {
 	public object gamePlayer = null;
 	public string playerName = null;
-	public object tank = null;
+	public Transform tank = null;
 	public int frags = 0;
 	public int team = 0;
 }

@@ -7,7 +7,7 @@ public class Weapon
     public string name;
     public float loadingTime;
     public int ammo;
-    public Transform bullet;
+    public GameObject bullet;
     public float muzzleVelocity;
     public float recoil = 0f;
     public Transform hardpoint;
