@@ -101,7 +101,7 @@ public sealed class Session : IDisposable
 	/// <summary>Runs the players until the condition holds, failing when it does not within the time.</summary>
 	public static void Until(Func<bool> condition, float seconds, params Session[] players)
 	{
-		Assert.True(Steps(condition, seconds, players), "timed out");
+		Assert.True(Steps(condition, seconds, players), "timed out\n" + string.Join("\n--\n", players.Select(p => string.Join("\n", p.Log.Concat(p.Engine.Screen)))));
 	}
 
 	static bool Steps(Func<bool> condition, float seconds, Session[] players)
@@ -109,7 +109,7 @@ public sealed class Session : IDisposable
 		for (float t = 0; t < seconds; t += players[0].Engine.FixedStep)
 		{
 			foreach (var p in players) p.Engine.Step();
-			if (players.Length > 1) Thread.Sleep(1);
+			Thread.Sleep(1);
 			if (condition()) return true;
 		}
 		return false;

@@ -90,6 +90,7 @@ namespace UnityEngine
 			events = nextEvents;
 			nextEvents = new List<(bool, string, string)>();
 
+			RunStarts();
 			net.Receive();
 			RunStarts();
 			Broadcast("FixedUpdate");

@@ -193,12 +193,12 @@ namespace UnityEngine
 		public NetworkConnectionError Connect(string ip, int remotePort)
 		{
 			peerType = NetworkPeerType.Connecting;
-			connecting = Task.Run(async () =>
+			connecting = Task.Factory.StartNew(() =>
 			{
 				var tcp = new TcpClient();
-				await tcp.ConnectAsync(ip, remotePort);
+				tcp.Connect(ip, remotePort);
 				return tcp;
-			});
+			}, TaskCreationOptions.LongRunning);
 			return NetworkConnectionError.NoError;
 		}
 
