@@ -62,7 +62,7 @@ public static class Scenes
 			Track(go, "Track_Left", -1, 1);
 			Track(go, "Track_Right", 1, -1);
 
-			Part(go, "Cockpit", Vector3.zero, new Vector3(0, 0, 2.25f), new Vector3(2, 1, 1.5f), 250, "Crew killed", "cockpit", smoke, damage)
+			Part(go, "Cockpit", Vector3.zero, new Vector3(0, 0, 2.25f), new Vector3(2, 1, 1.5f), 250, "Cockpit", "cockpit", smoke, damage)
 				.GetComponent<DamageListener>().dieFromPenetration = true;
 			var engineBay = Part(go, "Engine", Vector3.zero, new Vector3(0, 0, -2.25f), new Vector3(2, 1, 1.5f), 80, "Engine", "engine", smoke, damage);
 			engineBay.GetComponent<DamageListener>().dieFromPenetration = true;

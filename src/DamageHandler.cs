@@ -230,7 +230,7 @@ public class DamageHandler : MonoBehaviour
         bool flag2 = RuntimeServices.op_Member("mobile", this.damageList);
         bool flag3 = RuntimeServices.op_Member("turret", this.damageList);
         bool flag4 = RuntimeServices.op_Member("canshoot", this.damageList);
-        bool flag5 = RuntimeServices.op_Member("fuel", this.damageList);
+        bool flag5 = RuntimeServices.op_Member("fuelleak", this.damageList);
         bool flag6 = RuntimeServices.op_Member("righttrack", this.damageList);
         bool flag7 = RuntimeServices.op_Member("lefttrack", this.damageList);
         if ((flag2 == flag) && (this.mobile == flag))

@@ -75,7 +75,7 @@ public class TankController : MonoBehaviour {
 	// multiple weapons
 	public Weapon[] weapons = new Weapon[1];
 	private int weaponPointer = 0;
-	private Weapon currentWeapon;
+	public Weapon currentWeapon;
 	
 	// audio
 	public AudioClip engineSound;

@@ -36,7 +36,7 @@ public class bullet : MonoBehaviour
 				try
 				{
 					armorComponent = UnityRuntimeServices.Invoke(RuntimeServices.GetProperty(hit, "collider"), "GetComponent", new object[] {typeof(armor)}, typeof(MonoBehaviour));
-					armor = RuntimeServices.GetProperty(armorComponent, "armor");
+					armor = RuntimeServices.GetProperty(armorComponent, "a");
 					targetVelocity = RuntimeServices.InvokeBinaryOperator("op_Subtraction", this.rigidbody.velocity, RuntimeServices.GetProperty(RuntimeServices.GetProperty(RuntimeServices.GetProperty(hit, "collider"), "attachedRigidbody"), "velocity"));
 				}
 				catch (Exception) { continue; }

@@ -65,6 +65,26 @@ public sealed class Session : IDisposable
 
 	public void Dispose() { Engine.Stop(); }
 
+	/// <summary>Clicks Respawn and waits until this player's tank stands on the ground on every player given.</summary>
+	public GameObject Respawn(int owner, params Session[] all)
+	{
+		Engine.Click("Respawn");
+		all = all.Length == 0 ? new[] { this } : all;
+		Until(() => all.All(p => p.Tank(owner) != null), 3, all);
+		Run(1.5f, all);
+		return Tank(owner);
+	}
+
+	/// <summary>A bullet from the game's prefab, fired as TankController.Fire does, by that player.</summary>
+	public GameObject Shoot(Vector3 from, Vector3 velocity, int owner = 0)
+	{
+		Use();
+		var b = (GameObject)UnityEngine.Object.Instantiate(Engine.Prefabs["bullet"], from, Quaternion.identity);
+		b.rigidbody.velocity = velocity;
+		b.GetComponent<bullet>().owner = new NetworkPlayer(owner);
+		return b;
+	}
+
 	public T In<T>(Func<T> read)
 	{
 		Use();
