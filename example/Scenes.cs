@@ -25,12 +25,14 @@ public static class Scenes
 			go.AddComponent<Rigidbody>().mass = 5000;
 			go.AddComponent<BoxCollider>().size = new Vector3(1.8f, 0.6f, 2.4f);
 			go.AddComponent<NetworkView>();
+			go.AddComponent<NetworkTimedObjectDestructor>();
 		});
 		var wreck = engine.Prefab("wreck", go =>
 		{
 			go.AddComponent<Rigidbody>().mass = 20000;
 			go.AddComponent<BoxCollider>().size = new Vector3(3, 2, 6);
 			go.AddComponent<NetworkView>();
+			go.AddComponent<NetworkTimedObjectDestructor>();
 			var w = go.AddComponent<tankwreck>();
 			w.turretwreck = turretWreck.transform;
 			w.turretPos = Child(go, "TurretPos", new Vector3(0, 1.5f, 0)).transform;

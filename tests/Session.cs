@@ -75,6 +75,17 @@ public sealed class Session : IDisposable
 		return Tank(owner);
 	}
 
+	/// <summary>A tank from the game's prefab, owned by no one, standing at x, z.</summary>
+	public GameObject Target(float x, float z)
+	{
+		Use();
+		var tank = (Transform)Network.Instantiate(Engine.Prefabs["tank"].transform, new Vector3(x, 1, z), Quaternion.identity, 0);
+		Run(0.1f, this);
+		return tank.gameObject;
+	}
+
+	public int Count(string name) { return In(() => Engine.objects.Count(o => o.name == name && !o.destroyed)); }
+
 	/// <summary>A bullet from the game's prefab, fired as TankController.Fire does, by that player.</summary>
 	public GameObject Shoot(Vector3 from, Vector3 velocity, int owner = 0)
 	{

@@ -26,7 +26,7 @@ namespace UnityEngine
 
 		internal float time;
 		internal bool lockCursor;
-		internal readonly SysRandom random = new SysRandom();
+		internal SysRandom random = new SysRandom();
 		internal readonly List<GameObject> objects = new List<GameObject>();
 		internal int loadedLevel;
 		internal readonly Net net;
