@@ -120,20 +120,20 @@ public static class Scenes
 			var terrain = new GameObject("Terrain");
 			terrain.transform.position = new Vector3(0, -5, 0);
 			terrain.AddComponent<BoxCollider>().size = new Vector3(4000, 10, 4000);
-			foreach (var (x, z) in new[] { (-20, -20), (20, -20), (-20, 20), (20, 20) })
-				new GameObject("Respawn") { tag = "Respawn" }.transform.position = new Vector3(x, 10, z);
+			foreach (var x in new[] { -30, -10, 10, 30 })
+				new GameObject("Respawn") { tag = "Respawn" }.transform.position = new Vector3(x, 10, -30);
 			var eye = new GameObject("camera");
 			eye.transform.position = new Vector3(0, 30, -60);
 			eye.AddComponent<Camera>();
 			eye.AddComponent<camera>();
-			foreach (var (crate, x, z) in new[] { ("ammocrate", 0, 60), ("fuelbarrel", 60, 0), ("repairkit", -60, 0) })
+			foreach (var (crate, x) in new[] { ("ammocrate", -20), ("fuelbarrel", 0), ("repairkit", 20) })
 			{
 				var spawner = new GameObject(crate + "s");
-				spawner.transform.position = new Vector3(x, 2, z);
+				spawner.transform.position = new Vector3(x, 2, 0);
 				var s = spawner.AddComponent<crateSpawner>();
 				s.crate = engine.Prefabs[crate].transform;
 				s.maxCrates = 4;
-				s.spawnRadius = 20;
+				s.spawnRadius = 12;
 			}
 		};
 	}

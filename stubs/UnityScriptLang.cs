@@ -12,11 +12,7 @@ namespace UnityScript.Lang
 
 		public int length { get { return items.Count; } }
 
-		public object this[int index]
-		{
-			get { return items[index]; }
-			set { items[index] = value; }
-		}
+		public object this[int index] { get { return items[index]; } }
 
 		public void Add(object value) { items.Add(value); }
 		public void Push(object value) { items.Add(value); }

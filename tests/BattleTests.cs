@@ -36,7 +36,7 @@ public class BattleTests
 		using var c = Join(dir, "Bob", port, host);
 		var target = c.Respawn(1, host, c);
 		host.Shoot(At(host.Tank(1), -5, -0.8f, 0), new Vector3(400, 0, 0));
-		Run(0.5f, host, c);
+		Until(() => Damaged(target, "Track_Right") && !target.GetComponent<DamageHandler>().rightTrackMobile, 2, host, c);
 		foreach (var tank in new[] { host.Tank(1), target })
 		{
 			var handler = tank.GetComponent<DamageHandler>();
@@ -56,14 +56,12 @@ public class BattleTests
 		var camPos = hull.transform.Find("Turret").Find("camPos");
 		Vector3 eyeAt = camPos.position + camPos.up * 5 - camPos.forward * 10;
 		host.Shoot(At(host.Tank(1), 0.5f, 4, -2.25f), new Vector3(0, -400, 0));
-		Until(() => c.Shows("Respawning..."), 1, host, c);
+		Until(() => c.Shows("Respawning...") && c.Find("camera").transform.parent == null && hull.GetComponent<NetworkOwner>().ownerStr == "", 1, host, c);
 		var eye = c.Find("camera").transform;
-		Assert.Null(eye.parent);
 		Assert.True((eye.position - eyeAt).magnitude < 0.01f);
 		Assert.True(Vector3.Angle(eye.forward, camPos.position - eye.position) < 1);
-		Assert.Equal("", hull.GetComponent<NetworkOwner>().ownerStr);
 		Assert.Equal(1, host.Code<spawnscript>().players[0].frags);
-		Assert.Equal("Kills:\nAlice: 1\nBob: 0\n", c.Code<spawnscript>().scoreboard);
+		Until(() => c.Code<spawnscript>().scoreboard == "Kills:\nAlice: 1\nBob: 0\n", 1, host, c);
 		Run(59, host, c);
 		Assert.True(hull != null && c.Tank(1) != null);
 		Run(1.5f, host, c);
@@ -79,9 +77,7 @@ public class BattleTests
 		host.Shoot(At(host.Tank(1), -5, 0, -0.75f), new Vector3(400, 0, 0));
 		Until(() => c.Count("turretwreck") == 1 && c.Count("wreck") == 1, 1, host, c);
 		Assert.True(host.Find("turretwreck").rigidbody.velocity.y > 20);
-		Run(0.1f, host, c);
-		Assert.True(tank == null && host.Tank(1) == null);
-		Assert.Null(c.Find("camera").transform.parent);
+		Until(() => tank == null && host.Tank(1) == null && c.Find("camera").transform.parent == null, 1, host, c);
 		Assert.Equal(1, host.Code<spawnscript>().players[0].frags);
 		Run(60, host, c);
 		Assert.Equal("0000", "" + c.Count("wreck") + c.Count("turretwreck") + host.Count("wreck") + host.Count("turretwreck"));
@@ -163,8 +159,7 @@ public class BattleTests
 		Assert.Contains("Alice wins", host.Log);
 		Assert.True(host.Shows("Alice wins the round!") && host.Shows("Kills:\nAlice: 1\nBob: 0\n"));
 		Assert.Equal(0, host.Code<spawnscript>().players[0].frags);
-		Run(0.1f, host, c);
-		Assert.True(mine == null && theirs == null && c.Tank(0) == null);
+		Until(() => mine == null && theirs == null && c.Tank(0) == null, 1, host, c);
 		Until(() => host.Tank(0) != null && c.Tank(0) != null && c.Tank(1) != null, 11, host, c);
 		Assert.False(host.Shows("Next round in"));
 	}

@@ -27,7 +27,7 @@ public class NetworkTests
 			var players = host.Code<spawnscript>().players;
 			Assert.Equal(new[] { 1, 2 }, players.Take(2).Select(p => p.team));
 			Assert.Equal(new NetworkPlayer(1), players[1].gamePlayer);
-			Assert.Equal(1, c.In(() => Network.player).GetHashCode());
+			Assert.Equal(new NetworkPlayer(1), c.In(() => Network.player));
 			Run(0.1f, host, c);
 			Assert.True(host.Shows("Connections: 1"));
 			Assert.Contains(host.Engine.Screen, l => l.StartsWith("Ping to first player: "));

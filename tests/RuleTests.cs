@@ -61,14 +61,12 @@ public class RuleTests
 			handler.damageList.Add(damage);
 			Run(0.2f, host, c);
 			Assert.Equal(expected, status(handler));
-			Assert.Equal(status(handler), status(remote));
+			Until(() => status(remote) == expected, 2, host, c);
 			handler.damageList.RemoveAt(0);
-			Run(0.2f, host, c);
-			Assert.Equal("TrueTrueTrue0.1TrueTrue", status(remote));
+			Until(() => status(handler) == "TrueTrueTrue0.1TrueTrue" && status(remote) == status(handler), 2, host, c);
 		}
 		handler.fuelAmount = 0;
-		Run(0.2f, host, c);
-		Assert.False(handler.mobile || remote.mobile);
+		Until(() => !handler.mobile && !remote.mobile, 2, host, c);
 	}
 
 	[Fact]

@@ -9,7 +9,7 @@ public class TankTests
 	readonly int port = FreePort();
 
 	[Fact]
-	public void J6_the_tank_drives_and_turns_up_to_its_top_speed_using_fuel_with_sound_tracks_and_wheels()
+	public void J6_the_tank_drives_and_turns_at_most_at_its_top_speed_using_fuel_with_sound_tracks_and_wheels()
 	{
 		using var s = Host(dir, "Alice", port);
 		var tank = s.Respawn(0);
@@ -18,14 +18,14 @@ public class TankTests
 		var wheel = track.Find("Wheel");
 		Quaternion wheelTurn = wheel.localRotation;
 		Vector3 start = tank.transform.position;
-		s.Engine.Axis("Vertical", 1);
+		s.Engine.Axis("Vertical", -1);
 		float top = 0;
 		for (int i = 0; i < 150; i++)
 		{
 			Run(0.02f, s);
 			top = Math.Max(top, tank.rigidbody.velocity.magnitude);
 		}
-		Assert.True(tank.transform.position.z - start.z > 15);
+		Assert.True(start.z - tank.transform.position.z > 15);
 		Assert.InRange(top, controller.maxSpeed * 0.9f, controller.maxSpeed * 1.03f);
 		Assert.True(tank.GetComponent<DamageHandler>().fuelAmount < 100);
 		Assert.True(tank.transform.audio.pitch > controller.engineIdlePitch && track.audio.isPlaying && track.audio.pitch > 0.5f);

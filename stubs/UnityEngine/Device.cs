@@ -120,8 +120,11 @@ namespace UnityEngine
 		public Material() { }
 		public Material(Material source) { name = source.name; offsets = new Dictionary<string, Vector2>(source.offsets); }
 
-		public Vector2 mainTextureOffset { get { return GetTextureOffset("_MainTex"); } set { SetTextureOffset("_MainTex", value); } }
-		public Vector2 GetTextureOffset(string propertyName) { return offsets.TryGetValue(propertyName, out var v) ? v : new Vector2(0, 0); }
+		public Vector2 mainTextureOffset
+		{
+			get { return offsets.TryGetValue("_MainTex", out var v) ? v : new Vector2(0, 0); }
+			set { SetTextureOffset("_MainTex", value); }
+		}
 		public void SetTextureOffset(string propertyName, Vector2 offset) { offsets[propertyName] = offset; }
 	}
 

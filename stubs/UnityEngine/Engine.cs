@@ -113,7 +113,7 @@ namespace UnityEngine
 			if (pendingLevel is int level)
 			{
 				pendingLevel = null;
-				LoadNow(level, pendingAdditive, true);
+				LoadNow(level, pendingAdditive, !pendingAdditive);
 			}
 			held.ExceptWith(releaseNow);
 		}
@@ -133,7 +133,7 @@ namespace UnityEngine
 		public void Press(string name) { Down(name); releaseNext.Add(name); }
 		public void Axis(string name, float value) { axes[name] = value; }
 
-		public void Log(string line) { Output?.Invoke(line); }
+		internal void Log(string line) { Output?.Invoke(line); }
 
 		void DrawScreen()
 		{

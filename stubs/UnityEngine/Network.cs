@@ -35,7 +35,6 @@ namespace UnityEngine
 	public struct NetworkViewID
 	{
 		internal int id;
-		public override string ToString() { return "ViewID " + id; }
 	}
 
 	public struct NetworkMessageInfo

@@ -34,7 +34,6 @@ namespace UnityEngine
 		public static implicit operator bool(Object o) { return o != null; }
 		public override bool Equals(object o) { return o == null ? destroyed : ReferenceEquals(this, o); }
 		public override int GetHashCode() { return base.GetHashCode(); }
-		public override string ToString() { return name; }
 
 		public static void Destroy(Object obj) { Destroy(obj, 0); }
 
@@ -191,11 +190,7 @@ namespace UnityEngine
 
 		public Transform root { get { return parentTransform == null ? this : parentTransform.root; } }
 
-		public Vector3 localEulerAngles
-		{
-			get { return localRotation.eulerAngles; }
-			set { localRotation = Quaternion.Euler(value); }
-		}
+		public Vector3 localEulerAngles { get { return localRotation.eulerAngles; } }
 
 		public Vector3 up { get { return rotation * Vector3.up; } }
 		public Vector3 right { get { return rotation * Vector3.right; } }
