@@ -48,7 +48,7 @@ public class BattleTests
 	}
 
 	[Fact]
-	public void J10_a_penetrated_cockpit_or_engine_kills_the_crew_scores_the_hitter_and_the_hull_goes_after_60_s()
+	public void J10_J19_a_penetrated_engine_kills_the_crew_scores_the_hitter_detaches_the_camera_and_the_hull_goes_after_60_s()
 	{
 		using var host = Host(dir, "Alice", port);
 		using var c = Join(dir, "Bob", port, host);
