@@ -9,19 +9,19 @@ using UnityEngine;
 /// <summary>
 /// Starts one player: builds the levels and prefabs, runs the frames in real time and stands in for
 /// keyboard and screen on standard input and output, a command a line (see README.md).
-/// PlayerPrefs and the master server's host list are kept in the files that TANKSHOCK_PREFS and
-/// TANKSHOCK_MASTER name, by default in ~/.tankshock.
+/// PlayerPrefs and the master server's host list are kept in the files that GAME_PREFS and
+/// GAME_MASTER name, by default in ~/.tankgame.
 /// </summary>
 public static class Program
 {
 	public static void Main()
 	{
-		string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".tankshock");
+		string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".tankgame");
 		Directory.CreateDirectory(dir);
 		var engine = new Engine
 		{
-			PrefsPath = Environment.GetEnvironmentVariable("TANKSHOCK_PREFS") ?? Path.Combine(dir, "prefs.txt"),
-			MasterServerPath = Environment.GetEnvironmentVariable("TANKSHOCK_MASTER") ?? Path.Combine(dir, "masterserver.txt"),
+			PrefsPath = Environment.GetEnvironmentVariable("GAME_PREFS") ?? Path.Combine(dir, "prefs.txt"),
+			MasterServerPath = Environment.GetEnvironmentVariable("GAME_MASTER") ?? Path.Combine(dir, "masterserver.txt"),
 		};
 		Scenes.Setup(engine);
 		engine.Start();

@@ -54,6 +54,7 @@ public class Deathmatch : MonoBehaviour
 					
 				}
 				menu.EndRound();
+				networkView.RPC("SendWinner", RPCMode.Others, spawn.winner);
 				networkView.RPC("EndRound", RPCMode.Others);
 			}
 		}

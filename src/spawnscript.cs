@@ -302,6 +302,11 @@ public class spawnscript : MonoBehaviour
 		scoreboard = serverScoreboard; 
 	}
 	[RPC]
+	public virtual void SendWinner(string serverWinner) 
+	{ 
+		winner = serverWinner; 
+	}
+	[RPC]
 	public virtual void SetLevel(int serverLevel)
 	{
 		level = serverLevel;

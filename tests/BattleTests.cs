@@ -158,6 +158,7 @@ public class BattleTests
 		Until(() => c.Shows("Next round in"), 1, host, c);
 		Assert.Contains("Alice wins", host.Log);
 		Assert.True(host.Shows("Alice wins the round!") && host.Shows("Kills:\nAlice: 1\nBob: 0\n"));
+		Assert.True(c.Shows("Alice wins the round!"));
 		Assert.Equal(0, host.Code<spawnscript>().players[0].frags);
 		Until(() => mine == null && theirs == null && c.Tank(0) == null, 1, host, c);
 		Until(() => host.Tank(0) != null && c.Tank(0) != null && c.Tank(1) != null, 11, host, c);

@@ -30,7 +30,7 @@ public sealed class Session : IDisposable
 
 	public static string NewDir()
 	{
-		var dir = Path.Combine(Path.GetTempPath(), "tankshock-" + Guid.NewGuid());
+		var dir = Path.Combine(Path.GetTempPath(), "tankgame-" + Guid.NewGuid());
 		Directory.CreateDirectory(dir);
 		return dir;
 	}
