@@ -36,7 +36,7 @@ public class BattleTests
 		using var c = Join(dir, "Bob", port, host);
 		var target = c.Respawn(1, host, c);
 		host.Shoot(At(host.Tank(1), -5, -0.8f, 0), new Vector3(400, 0, 0));
-		Until(() => Damaged(target, "Track_Right") && !target.GetComponent<DamageHandler>().rightTrackMobile, 2, host, c);
+		Until(() => Damaged(target, "Track_Right") && !target.GetComponent<DamageHandler>().rightTrackMobile && !target.GetComponent<DamageHandler>().leftTrackMobile, 2, host, c);
 		foreach (var tank in new[] { host.Tank(1), target })
 		{
 			var handler = tank.GetComponent<DamageHandler>();
@@ -80,6 +80,7 @@ public class BattleTests
 		Until(() => tank == null && host.Tank(1) == null && c.Find("camera").transform.parent == null, 1, host, c);
 		Assert.Equal(1, host.Code<spawnscript>().players[0].frags);
 		Run(60, host, c);
+		Until(() => c.Count("wreck") + c.Count("turretwreck") == 0, 2, host, c);
 		Assert.Equal("0000", "" + c.Count("wreck") + c.Count("turretwreck") + host.Count("wreck") + host.Count("turretwreck"));
 	}
 
