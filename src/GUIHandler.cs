@@ -66,7 +66,7 @@ public class GUIHandler : MonoBehaviour
         }
         GUILayout.EndArea();
 
-        GUILayout.BeginArea(new Rect(Screen.width / 2 - this.crosshair.width / 2, Screen.height / 2 - this.crosshair.height / 2, Screen.width / 2 + this.crosshair.width / 2, Screen.height / 2 + this.crosshair.height / 2),crosshair);
+        GUILayout.BeginArea(new Rect(Screen.width / 2 - this.crosshair.width / 2, Screen.height / 2 - this.crosshair.height / 2, this.crosshair.width, this.crosshair.height),crosshair);
 
         GUILayout.EndArea();
     }

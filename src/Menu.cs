@@ -164,8 +164,9 @@ public class Menu : MonoBehaviour
 					connectToIP = GUILayout.TextField(connectToIP, GUILayout.Width(150));
 
 					GUILayout.Label("Port:");
-					// Int32.Parse throws if the port field is cleared or holds non-digits.
-					connectPort = Int32.Parse(GUILayout.TextField(connectPort.ToString(), GUILayout.Width(150)));
+					// A port field that is cleared or holds non-digits keeps the last port.
+					int port;
+					if (Int32.TryParse(GUILayout.TextField(connectPort.ToString(), GUILayout.Width(150)), out port)) connectPort = port;
 
 					if (GUILayout.Button("Direct Connect", GUILayout.Width(150), GUILayout.Height(25))) 
 					{
@@ -265,8 +266,7 @@ public class Menu : MonoBehaviour
 
 						Network.useNat = false;
 						// Level index is one past the selection, so index 0 stays the menu scene.
-						selectedLevel = selectedLevel + 1;
-						Application.LoadLevel(selectedLevel);
+						Application.LoadLevel(selectedLevel + 1);
 						// NAT is on only when this machine has no public address.
 						Network.useNat = !Network.HavePublicAddress();
 						// Allows up to 16 connections on the chosen port.

@@ -523,7 +523,7 @@ public class TankController : MonoBehaviour {
 	[RPC]
 	public void DetachCamera() {
 		if(owner == Network.player) {
-			Transform myCamera = camPos.Find("camera").transform;
+			Transform myCamera = camPos.Find("camera");
 			
 			// set parent
 			if(myCamera) myCamera.parent = null;

@@ -11,7 +11,12 @@ public class crateSpawner : MonoBehaviour
 	public Transform crate;
 	public int spawnDelay = 1;
 	float nextSpawn = 0;
-	Transform[] crates = new Transform[10];
+	Transform[] crates;
+
+	public virtual void Start()
+	{
+		crates = new Transform[maxCrates];
+	}
 
 	public virtual void Update()
 	{

@@ -113,12 +113,21 @@ public class spawnscript : MonoBehaviour
 			//find tank
 			if (RuntimeServices.EqualityOperator(players[i].gamePlayer, disconnectedPlayer))
 			{
-				DamageHandler damageH = (DamageHandler)RuntimeServices.Coerce(UnityRuntimeServices.Invoke(RuntimeServices.GetProperty(players[i].tank, "root"), "GetComponent", new object[] {"DamageHandler"}, typeof(MonoBehaviour)), typeof(DamageHandler));
-				UnityRuntimeServices.Invoke(RuntimeServices.Invoke(RuntimeServices.GetProperty(players[i].tank, "root"), "GetComponent", new object[] {"NetworkOwner"}), "RemoveOwner", new object[0], typeof(MonoBehaviour));
-				damageH.previousHitter = disconnectedPlayer;
-				damageH.Explode();
+				if (!RuntimeServices.EqualityOperator(players[i].tank, null))
+				{
+					DamageHandler damageH = (DamageHandler)RuntimeServices.Coerce(UnityRuntimeServices.Invoke(RuntimeServices.GetProperty(players[i].tank, "root"), "GetComponent", new object[] {"DamageHandler"}, typeof(MonoBehaviour)), typeof(DamageHandler));
+					UnityRuntimeServices.Invoke(RuntimeServices.Invoke(RuntimeServices.GetProperty(players[i].tank, "root"), "GetComponent", new object[] {"NetworkOwner"}), "RemoveOwner", new object[0], typeof(MonoBehaviour));
+					damageH.previousHitter = disconnectedPlayer;
+					damageH.Explode();
+				}
 				players[i] = new Player();
 			}
+		foreach (Player member in team1)
+			if (RuntimeServices.EqualityOperator(member.gamePlayer, disconnectedPlayer))
+				member.gamePlayer = null;
+		foreach (Player member in team2)
+			if (RuntimeServices.EqualityOperator(member.gamePlayer, disconnectedPlayer))
+				member.gamePlayer = null;
 		s.UpdateScoreboard();
 	}
 
@@ -178,9 +187,9 @@ public class spawnscript : MonoBehaviour
 		{
 			RaycastHit hit = default(RaycastHit);
 			Physics.Raycast(spawn.position,-Vector3.up, out hit);
-			if (RuntimeServices.EqualityOperator(RuntimeServices.GetProperty(hit.collider, "name"), "Terrain") == false)
+			if (!RuntimeServices.ToBool(hit.collider) || RuntimeServices.EqualityOperator(RuntimeServices.GetProperty(hit.collider, "name"), "Terrain") == false)
 			{
-				spawn.position = spawn.position + new Vector3(50 + UnityEngine.Random.Range(-50, 50), spawn.position.y, 50 + UnityEngine.Random.Range(-50, 50));
+				spawn.position = new Vector3(50 + UnityEngine.Random.Range(-50, 50), spawn.position.y, 50 + UnityEngine.Random.Range(-50, 50));
 				Physics.Raycast(spawn.position,Vector3.up, out hit);
 				if (RuntimeServices.ToBool(hit.collider) && RuntimeServices.EqualityOperator(RuntimeServices.GetProperty(hit.collider, "name"), "Terrain"))
 				{

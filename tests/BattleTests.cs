@@ -146,6 +146,13 @@ public class BattleTests
 		Assert.Equal(4, handler.repairKits);
 		Run(1.5f, host, c);
 		Assert.Equal(4, host.Count("ammocrate"));
+		var more = host.In(() => new GameObject("more")).AddComponent<crateSpawner>();
+		more.transform.position = new Vector3(500, 2, 500);
+		more.crate = host.Engine.Prefabs["fuelbarrel"].transform;
+		more.maxCrates = 12;
+		more.spawnDelay = 0;
+		Run(0.5f, host, c);
+		Assert.Equal(12, host.In(() => host.Engine.objects.Count(o => o.name == "fuelbarrel" && o.transform.position.x > 300)));
 	}
 
 	[Fact]
@@ -164,5 +171,6 @@ public class BattleTests
 		Until(() => mine == null && theirs == null && c.Tank(0) == null, 1, host, c);
 		Until(() => host.Tank(0) != null && c.Tank(0) != null && c.Tank(1) != null, 11, host, c);
 		Assert.False(host.Shows("Next round in"));
+		Assert.DoesNotContain(c.Log, l => l.Contains("Exception"));
 	}
 }

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
 using UnityEngine;
 using Xunit;
@@ -45,6 +46,11 @@ public class MenuTests
 		s.Engine.Type("Port:", "" + port);
 		s.Engine.Type("Server name", "Alice's game");
 		s.Engine.Type("Kills to win", "3");
+		var taken = new TcpListener(IPAddress.Any, port);
+		taken.Start();
+		s.Engine.Click("Start Server");
+		Run(0.1f, s);
+		taken.Stop();
 		s.Engine.Click("Start Server");
 		Run(0.1f, s);
 		using (s)

@@ -114,11 +114,14 @@ public class NetworkTests
 		var host = Host(dir, "Alice", port);
 		var c = Join(dir, "Bob", port, host);
 		var d = Join(dir, "Carol", port, host, c);
+		var e = Join(dir, "Dave", port, host, c, d);
 		c.Engine.Click("Respawn");
-		Until(() => host.Tank(1) != null, 3, host, c, d);
+		Until(() => host.Tank(1) != null, 3, host, c, d, e);
 		var tank = host.Tank(1);
 		c.Dispose();
+		e.Dispose();
 		Until(() => host.Code<spawnscript>().scoreboard == "Kills:\nAlice: 0\nCarol: 0\n", 3, host, d);
+		Assert.Equal(new[] { 2, 0 }, host.Code<spawnscript>().GetTeamSizes());
 		Assert.True(tank == null);
 		Assert.NotNull(host.Find("wreck"));
 		host.Engine.Click("Disconnect");

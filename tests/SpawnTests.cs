@@ -24,6 +24,12 @@ public class SpawnTests
 		Assert.Equal(1, tank.position.y, 1);
 
 		Assert.False(s.Shows("Respawning"));
+		foreach (var p in points) p.transform.position = new Vector3(-2010, 10, -30);
+		s.Engine.Press("Menu");
+		Run(0.1f, s);
+		var again = s.Respawn(0).transform;
+		var moved = points.Single(p => p.transform.position.x >= 0).transform.position;
+		Assert.True(moved.y == 10 && moved.z >= 0 && Mathf.Abs(again.position.x - moved.x) < 0.1f);
 	}
 
 	[Fact]
@@ -34,7 +40,7 @@ public class SpawnTests
 		Until(() => s.Tank(0) != null, 2, s);
 		Run(0.1f, s);
 		Assert.Contains("Cannon: 40 \nFuel: 100\nRepair kits: 3\nDamage:\nNone", s.Engine.Screen);
-		Assert.Contains("(crosshair)", s.Engine.Screen);
+		Assert.Contains("(crosshair 32x32)", s.Engine.Screen);
 		Assert.DoesNotContain("Kills:\nAlice: 0\n", s.Engine.Screen);
 		s.Engine.Down("Tab");
 		Run(0.1f, s);

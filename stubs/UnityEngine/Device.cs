@@ -70,7 +70,7 @@ namespace UnityEngine
 		}
 
 		public static void BeginArea(Rect screenRect) { }
-		public static void BeginArea(Rect screenRect, Texture image) { e.Screen.Add("(" + image.name + ")"); }
+		public static void BeginArea(Rect screenRect, Texture image) { e.Screen.Add("(" + image.name + " " + screenRect.width + "x" + screenRect.height + ")"); }
 		public static void EndArea() { }
 		public static void BeginHorizontal(params GUILayoutOption[] options) { }
 		public static void EndHorizontal() { }

@@ -178,6 +178,7 @@ namespace UnityEngine
 			}
 			catch (SocketException e)
 			{
+				listener = null;
 				Debug.LogError("Failed to initialize network interface. " + e.Message);
 				return NetworkConnectionError.CreateSocketOrThreadFailure;
 			}
