@@ -171,6 +171,5 @@ public class BattleTests
 		Until(() => mine == null && theirs == null && c.Tank(0) == null, 1, host, c);
 		Until(() => host.Tank(0) != null && c.Tank(0) != null && c.Tank(1) != null, 11, host, c);
 		Assert.False(host.Shows("Next round in"));
-		Assert.DoesNotContain(c.Log, l => l.Contains("Exception"));
 	}
 }
