@@ -55,21 +55,18 @@ public class DamageHandler : MonoBehaviour
     public virtual void Start()
     {
         this.myTransform = this.transform;
-        object obj2 = GameObject.Find("code").GetComponent(typeof(spawnscript));
-        this.spawn = obj2;
+        this.spawn = GameObject.Find("code").GetComponent(typeof(spawnscript));
     }
 
     public virtual void Update()
     {
-        var flag = true;
-        DamageHandler handler = this;
         if (Network.isServer)
         {
-            handler.CheckStatus();
+            this.CheckStatus();
         }
-        if ((this.repairing == flag) && (this.damageList.length > 0))
+        if (this.repairing && (this.damageList.length > 0))
         {
-            handler.Repair(System.Convert.ToString(this.damageList[0]));
+            this.Repair(System.Convert.ToString(this.damageList[0]));
         }
         else
         {
@@ -80,7 +77,7 @@ public class DamageHandler : MonoBehaviour
             if (UnityEngine.Random.value < 0.005f)
             {
                 MonoBehaviour.print("Engine exploded!");
-                handler.Explode();
+                this.Explode();
             }
             if (Time.time > this.burnOutAt)
             {
@@ -122,7 +119,6 @@ public class DamageHandler : MonoBehaviour
 
     public virtual void Explode()
     {
-        DamageHandler handler = this;
         if (Network.isServer)
         {
             Transform wreckInstance = (Transform)Network.Instantiate(this.wreck, this.rigidbody.position, this.rigidbody.rotation, 0);
@@ -159,7 +155,7 @@ public class DamageHandler : MonoBehaviour
         UnityRuntimeServices.Invoke(this.spawn, "UpdateScoreboard", new object[0], typeof(MonoBehaviour));
         if (this.owner == Network.player)
         {
-            handler.BroadcastDetachCamera();
+            this.BroadcastDetachCamera();
         }
         else
         {
@@ -167,14 +163,13 @@ public class DamageHandler : MonoBehaviour
         }
         if (Network.isServer)
         {
-            handler.DestroyThis();
+            this.DestroyThis();
             this.networkView.RPC("DestroyThis", RPCMode.OthersBuffered);
         }
     }
 
     public virtual void Die()
     {
-        DamageHandler handler = this;
         this.owner = ((NetworkOwner)this.myTransform.GetComponent(typeof(NetworkOwner))).owner;
         this.ownerStr = ((NetworkOwner)this.myTransform.GetComponent(typeof(NetworkOwner))).ownerStr;
         IEnumerator enumerator = UnityRuntimeServices.GetEnumerator(RuntimeServices.GetProperty(this.spawn, "players"));
@@ -199,13 +194,13 @@ public class DamageHandler : MonoBehaviour
         this.networkView.RPC("RemoveOwner", RPCMode.OthersBuffered);
         if (this.owner == Network.player)
         {
-            handler.BroadcastDetachCamera();
+            this.BroadcastDetachCamera();
         }
         else
         {
             this.networkView.RPC("BroadcastDetachCamera", this.owner);
         }
-        handler.AddDestructor();
+        this.AddDestructor();
         this.networkView.RPC("AddDestructor", RPCMode.Others);
         ((NetworkOwner)this.GetComponent(typeof(NetworkOwner))).RemoveOwner();
         UnityRuntimeServices.Invoke(this.spawn, "UpdateScoreboard", new object[0], typeof(MonoBehaviour));
@@ -226,14 +221,13 @@ public class DamageHandler : MonoBehaviour
 
     public virtual void CheckStatus()
     {
-        bool flag = true;
         bool flag2 = RuntimeServices.op_Member("mobile", this.damageList);
         bool flag3 = RuntimeServices.op_Member("turret", this.damageList);
         bool flag4 = RuntimeServices.op_Member("canshoot", this.damageList);
         bool flag5 = RuntimeServices.op_Member("fuelleak", this.damageList);
         bool flag6 = RuntimeServices.op_Member("righttrack", this.damageList);
         bool flag7 = RuntimeServices.op_Member("lefttrack", this.damageList);
-        if ((flag2 == flag) && (this.mobile == flag))
+        if (flag2 && this.mobile)
         {
             this.mobile = false;
             this.networkView.RPC("SetStatus", RPCMode.Others, this.mobile, this.turretMobile, this.canShoot, this.fuelConsumption, this.rightTrackMobile, this.leftTrackMobile);
@@ -243,7 +237,7 @@ public class DamageHandler : MonoBehaviour
             this.mobile = true;
             this.networkView.RPC("SetStatus", RPCMode.Others, this.mobile, this.turretMobile, this.canShoot, this.fuelConsumption, this.rightTrackMobile, this.leftTrackMobile);
         }
-        if ((flag3 == flag) && (this.turretMobile == flag))
+        if (flag3 && this.turretMobile)
         {
             this.turretMobile = false;
             this.networkView.RPC("SetStatus", RPCMode.Others, this.mobile, this.turretMobile, this.canShoot, this.fuelConsumption, this.rightTrackMobile, this.leftTrackMobile);
@@ -253,7 +247,7 @@ public class DamageHandler : MonoBehaviour
             this.turretMobile = true;
             this.networkView.RPC("SetStatus", RPCMode.Others, this.mobile, this.turretMobile, this.canShoot, this.fuelConsumption, this.rightTrackMobile, this.leftTrackMobile);
         }
-        if ((flag5 == flag) && (this.fuelConsumption == this.originalConsumption))
+        if (flag5 && (this.fuelConsumption == this.originalConsumption))
         {
             this.fuelConsumption = this.originalConsumption * 3f;
             this.networkView.RPC("SetStatus", RPCMode.Others, this.mobile, this.turretMobile, this.canShoot, this.fuelConsumption, this.rightTrackMobile, this.leftTrackMobile);
@@ -263,7 +257,7 @@ public class DamageHandler : MonoBehaviour
             this.fuelConsumption = this.originalConsumption;
             this.networkView.RPC("SetStatus", RPCMode.Others, this.mobile, this.turretMobile, this.canShoot, this.fuelConsumption, this.rightTrackMobile, this.leftTrackMobile);
         }
-        if ((flag4 == flag) && (this.canShoot == flag))
+        if (flag4 && this.canShoot)
         {
             this.canShoot = false;
             this.networkView.RPC("SetStatus", RPCMode.Others, this.mobile, this.turretMobile, this.canShoot, this.fuelConsumption, this.rightTrackMobile, this.leftTrackMobile);
@@ -273,7 +267,7 @@ public class DamageHandler : MonoBehaviour
             this.canShoot = true;
             this.networkView.RPC("SetStatus", RPCMode.Others, this.mobile, this.turretMobile, this.canShoot, this.fuelConsumption, this.rightTrackMobile, this.leftTrackMobile);
         }
-        if ((flag6 == flag) && (this.rightTrackMobile == flag))
+        if (flag6 && this.rightTrackMobile)
         {
             this.rightTrackMobile = false;
             this.networkView.RPC("SetStatus", RPCMode.Others, this.mobile, this.turretMobile, this.canShoot, this.fuelConsumption, this.rightTrackMobile, this.leftTrackMobile);
@@ -283,7 +277,7 @@ public class DamageHandler : MonoBehaviour
             this.rightTrackMobile = true;
             this.networkView.RPC("SetStatus", RPCMode.Others, this.mobile, this.turretMobile, this.canShoot, this.fuelConsumption, this.rightTrackMobile, this.leftTrackMobile);
         }
-        if ((flag7 == flag) && (this.leftTrackMobile == flag))
+        if (flag7 && this.leftTrackMobile)
         {
             this.leftTrackMobile = false;
             this.networkView.RPC("SetStatus", RPCMode.Others, this.mobile, this.turretMobile, this.canShoot, this.fuelConsumption, this.rightTrackMobile, this.leftTrackMobile);
@@ -313,8 +307,7 @@ public class DamageHandler : MonoBehaviour
 
     public virtual void OnGotRepairKit()
     {
-        DamageHandler handler = this;
-        handler.AddRepairKit();
+        this.AddRepairKit();
         this.networkView.RPC("AddRepairKit", RPCMode.Others);
     }
 
@@ -326,16 +319,14 @@ public class DamageHandler : MonoBehaviour
 
     public virtual void OnGotFuel()
     {
-        DamageHandler handler = this;
-        handler.AddFuel();
+        this.AddFuel();
         this.networkView.RPC("AddFuel", RPCMode.Others);
     }
 
     [RPC]
     public virtual void AddFuel()
     {
-        int num = 50;
-        this.fuelAmount += num;
+        this.fuelAmount += 50;
     }
 
     [RPC]

@@ -26,39 +26,38 @@ public class DamageListener : MonoBehaviour
 
     public virtual void Awake()
     {
-        bool flag = true;
         this.handler = (DamageHandler) this.transform.root.GetComponent("DamageHandler");
-        if (this.mobile == flag)
+        if (this.mobile)
         {
             this.damage = "mobile";
             return;
         }
-        if (this.turret == flag)
+        if (this.turret)
         {
             this.damage = "turret";
             return;
         }
-        if (this.fuelLeak == flag)
+        if (this.fuelLeak)
         {
             this.damage = "fuelleak";
             return;
         }
-        if (this.canShoot == flag)
+        if (this.canShoot)
         {
             this.damage = "canshoot";
             return;
         }
-        if (this.shaken == flag)
+        if (this.shaken)
         {
             this.damage = "shaken";
             return;
         }
-        if (this.rightTrack == flag)
+        if (this.rightTrack)
         {
             this.damage = "righttrack";
             return;
         }
-        if (this.leftTrack == flag)
+        if (this.leftTrack)
         {
             this.damage = "lefttrack";
             return;
@@ -67,30 +66,28 @@ public class DamageListener : MonoBehaviour
 
     public virtual void PenetratingHit()
     {
-        bool flag = true;
-        DamageListener listener = this;
-        if ((Network.isServer) && (this.explodeFromPenetration == flag))
+        if ((Network.isServer) && this.explodeFromPenetration)
         {
             this.handler.Explode();
         }
-        else if ((Network.isServer) && (this.dieFromPenetration == flag))
+        else if ((Network.isServer) && this.dieFromPenetration)
         {
             this.handler.Die();
-            listener.BroadcastDamage(this.message);
+            this.BroadcastDamage(this.message);
             this.networkView.RPC("BroadcastDamage", RPCMode.OthersBuffered, this.message);
         }
-        else if ((Network.isServer) && (this.damageFromPenetration == flag))
+        else if ((Network.isServer) && this.damageFromPenetration)
         {
-            listener.updateDamageList();
+            this.updateDamageList();
             this.networkView.RPC("updateDamageList", RPCMode.Others);
-            listener.BroadcastDamage(this.message);
+            this.BroadcastDamage(this.message);
             this.networkView.RPC("BroadcastDamage", RPCMode.OthersBuffered, this.message);
         }
-        if ((Network.isServer) && (this.flammable == flag))
+        if ((Network.isServer) && this.flammable)
         {
             if (UnityEngine.Random.value < 0.3f)
             {
-                listener.Burn();
+                this.Burn();
                 this.networkView.RPC("Burn", RPCMode.Others);
             }
         }
@@ -98,18 +95,16 @@ public class DamageListener : MonoBehaviour
 
     public virtual void GlancingHit()
     {
-        bool flag = true;
-        DamageListener listener = this;
         if (Network.isServer)
         {
-            listener.updateDamageList();
+            this.updateDamageList();
             this.networkView.RPC("updateDamageList", RPCMode.Others);
         }
-        if ((Network.isServer) && (this.flammable == flag))
+        if ((Network.isServer) && this.flammable)
         {
             if (UnityEngine.Random.value < 0.3f)
             {
-                listener.Burn();
+                this.Burn();
                 this.networkView.RPC("Burn", RPCMode.Others);
             }
         }

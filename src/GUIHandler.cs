@@ -19,7 +19,6 @@ public class GUIHandler : MonoBehaviour
 
     public virtual void OnGUI()
     {
-        bool flag = true;
         object owner = ((NetworkOwner)this.transform.GetComponent(typeof(NetworkOwner))).owner;
         object ownerStr = ((NetworkOwner)this.transform.GetComponent(typeof(NetworkOwner))).ownerStr;
         if (!RuntimeServices.EqualityOperator(owner, Network.player) || RuntimeServices.EqualityOperator(ownerStr, string.Empty))
@@ -60,7 +59,7 @@ public class GUIHandler : MonoBehaviour
         }
         GUILayout.BeginArea(new Rect(Screen.width - 200, Screen.height - 200, Screen.width, Screen.height));
         GUILayout.Label(weaponName + ": " + ammoLeft + " " + loading + fuel + repairKits + "\nDamage:\n" + str, new GUILayoutOption[0]);
-        if (this.handler.repairing == flag)
+        if (this.handler.repairing)
         {
             GUILayout.Label("Repairing... " + (double)System.Math.Round(this.handler.repairCompleteAt - Time.time), new GUILayoutOption[0]);
         }

@@ -7,11 +7,10 @@ public class RepairKitCrate : MonoBehaviour
 {
 	public virtual void OnCollisionEnter(Collision col)
 	{
-		RepairKitCrate c = this;
 		if (RuntimeServices.ToBool(((DamageHandler)col.transform.root.GetComponent(typeof(DamageHandler)))) && Network.isServer)
 		{
 			col.transform.root.BroadcastMessage("OnGotRepairKit",SendMessageOptions.DontRequireReceiver);
-			c.DestroyThis();
+			this.DestroyThis();
 			this.networkView.RPC("DestroyThis",RPCMode.OthersBuffered);
 		}
 	}

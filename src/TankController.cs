@@ -141,7 +141,6 @@ public class TankController : MonoBehaviour {
 	
 	// Update is called once per frame
 	public void Update (){
-		bool foobar = true;
 		bool zoomInput = false;
 		
 		// get input from owner
@@ -165,7 +164,7 @@ public class TankController : MonoBehaviour {
 				//send input to server only if it changed
 				if (lastClientHInput != clientHInput || lastClientVInput != clientVInput || 
 				    lastClientMouseX != clientMouseX || lastClientMouseY != clientMouseY || 
-				    lastClientFireInput != fireInput || nextWeaponInput == foobar || repairInput == foobar) {
+				    lastClientFireInput != fireInput || nextWeaponInput || repairInput) {
 	
 					// local update on server
 					SendInput(clientHInput,clientVInput,clientMouseX,clientMouseY,fireInput,nextWeaponInput,repairInput);

@@ -7,13 +7,12 @@ public class ammoCrate : MonoBehaviour
 {
 	public virtual void OnCollisionEnter(Collision col)
 	{
-		ammoCrate c = this;
 		if (RuntimeServices.ToBool(((DamageHandler)col.transform.root.GetComponent(typeof(DamageHandler)))) && Network.isServer)
 		{
 			Weapon gun = (Weapon)RuntimeServices.Coerce(RuntimeServices.GetProperty(((TankController)col.transform.root.GetComponent(typeof(TankController)))
 				, "currentWeapon"), typeof(Weapon));
 			gun.ammo = gun.ammo + 20;
-			c.DestroyThis();
+			this.DestroyThis();
 			this.networkView.RPC("DestroyThis",RPCMode.OthersBuffered);
 		}
 	}

@@ -17,15 +17,13 @@ public class bullet : MonoBehaviour
 	public int penetrationAbility = 50;
 	public virtual void FixedUpdate()
 	{
-		bool s = true;
-		bullet r = this;
 		if (!ricochet)
 		{
 			//do a raycast to see if it hit something
 			RaycastHit[] _hits;
 			_hits = Physics.RaycastAll(this.rigidbody.position,this.rigidbody.velocity,this.rigidbody.velocity.magnitude * Time.deltaTime);
 			
-			Array _hitsByDistance = r.ArrangeHitsByDistance(_hits);
+			Array _hitsByDistance = this.ArrangeHitsByDistance(_hits);
 			
 			for(int hii = 0; hii < _hitsByDistance.length; hii++)
 			{
@@ -45,7 +43,7 @@ public class bullet : MonoBehaviour
 				if (RuntimeServices.ToBool(RuntimeServices.InvokeBinaryOperator("op_GreaterThan", force, armor)))
 				{
 					//penetrated
-					if (!penetrated || (penetrated == s && hii == _hitsByDistance.length - 1))
+					if (!penetrated || (penetrated && hii == _hitsByDistance.length - 1))
 						if (Network.isServer)
 							Network.Instantiate(pen, (Vector3)RuntimeServices.GetProperty(hit, "point"), this.rigidbody.rotation, 0);
 					penetrated = true;
@@ -69,7 +67,7 @@ public class bullet : MonoBehaviour
 							Network.Instantiate(sparks, (Vector3)RuntimeServices.GetProperty(hit, "point"), this.rigidbody.rotation, 0);
 					ricochet = true;
 					UnityRuntimeServices.Invoke(armorComponent, "SendMessage", new object[] {"GlancingHit"}, typeof(MonoBehaviour));
-					if (penetrated ==  s)
+					if (penetrated)
 						UnityEngine.Object.Destroy(this.gameObject, 0f);
 					break;
 				}

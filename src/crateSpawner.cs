@@ -20,10 +20,9 @@ public class crateSpawner : MonoBehaviour
 
 	public virtual void Update()
 	{
-		crateSpawner c = this;
 		if (Network.isServer)
 		{
-			c.CountCrates();
+			CountCrates();
 			if (crateNum == maxCrates)
 				nextSpawn = Time.time + spawnDelay;
 			if (crateNum < maxCrates && Time.time > nextSpawn)

@@ -7,11 +7,10 @@ public class fuelBarrel : MonoBehaviour
 {
 	public virtual void OnCollisionEnter(Collision col)
 	{
-		fuelBarrel b = this;
 		if (RuntimeServices.ToBool(((DamageHandler)col.transform.root.GetComponent(typeof(DamageHandler)))) && Network.isServer)
 		{
 			col.transform.root.BroadcastMessage("OnGotFuel",SendMessageOptions.DontRequireReceiver);
-			b.DestroyThis();
+			this.DestroyThis();
 			this.networkView.RPC("DestroyThis",RPCMode.OthersBuffered);
 		}
 	}

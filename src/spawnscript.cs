@@ -33,14 +33,13 @@ public class spawnscript : MonoBehaviour
 
 	public virtual void Update()
 	{
-		spawnscript s = this;
 		for (int i = 0; i < queue.Length; i++)
 		{
 			SpawnQueue q = queue[i];
 			///if spawning time reached
 			if (RuntimeServices.EqualityOperator(q.gamePlayer, null) == false && Time.time > q.spawnTime)
 			{
-				s.Spawnplayer((NetworkPlayer)q.gamePlayer, q.reason);
+				Spawnplayer((NetworkPlayer)q.gamePlayer, q.reason);
 				queue[i] = new SpawnQueue();//clean
 			}
 		}
@@ -48,7 +47,6 @@ public class spawnscript : MonoBehaviour
 
 	public virtual void OnLevelWasLoaded(int lev)
 	{
-		spawnscript s = this;
 		//set up player
 		
 		if (Network.isServer)
@@ -72,9 +70,9 @@ public class spawnscript : MonoBehaviour
 			if (menu.selectedMode == 0)
 			{
 				this.gameObject.AddComponent("Deathmatch");
-				s.SetTeam(0,Network.player);
+				SetTeam(0,Network.player);
 			}
-			s.UpdateScoreboard();
+			UpdateScoreboard();
 		}
 		else
 		{
@@ -85,7 +83,6 @@ public class spawnscript : MonoBehaviour
 
 	public virtual void OnPlayerConnected(NetworkPlayer newPlayer)
 	{
-		spawnscript s = this;
 		//start new player
 		this.networkView.RPC("SetLevel",newPlayer,serverLevel);
 		Player player = new Player();
@@ -101,13 +98,12 @@ public class spawnscript : MonoBehaviour
 			}
 		this.networkView.RPC("AskName",newPlayer);
 		
-		s.SetTeam(0, newPlayer);
-		s.UpdateScoreboard();
+		SetTeam(0, newPlayer);
+		UpdateScoreboard();
 	}
 
 	public virtual void OnPlayerDisconnected(NetworkPlayer disconnectedPlayer)
 	{
-		spawnscript s = this;
 		Network.RemoveRPCs(disconnectedPlayer);
 		for (int i = 0; i < players.Length; i++)
 			//find tank
@@ -128,7 +124,7 @@ public class spawnscript : MonoBehaviour
 		foreach (Player member in team2)
 			if (RuntimeServices.EqualityOperator(member.gamePlayer, disconnectedPlayer))
 				member.gamePlayer = null;
-		s.UpdateScoreboard();
+		UpdateScoreboard();
 	}
 
 	public virtual void OnDisconnectedFromServer(NetworkDisconnection info)
@@ -217,35 +213,31 @@ public class spawnscript : MonoBehaviour
 	[RPC]
 	public virtual bool SetTeam(int team, NetworkPlayer gamePlayer)
 	{
-		spawnscript s = this;
-		System.Int32[] result = s.GetTeamSizes();
+		System.Int32[] result = GetTeamSizes();
 		int one = result[0];
 		int two = result[1];
-		{//swith
-			int _switch26 = team;
-			if (_switch26 ==  0)
-			{
-				if (one > two)
-					s.SetTeamTwo(gamePlayer);
-				else if (two > one)
-					s.SetTeamOne(gamePlayer);
-				else
-					s.SetTeamOne(gamePlayer);
-			}
-			else if (_switch26 ==  1)
-			{
-				if (one > two)
-					return false;//team full
-				else
-					s.SetTeamOne(gamePlayer);
-			}
-			else if (_switch26 ==  2)
-			{
-				if (two > one)
-					return false;//team full
-				else
-					s.SetTeamTwo(gamePlayer);
-			}
+		if (team ==  0)
+		{
+			if (one > two)
+				SetTeamTwo(gamePlayer);
+			else if (two > one)
+				SetTeamOne(gamePlayer);
+			else
+				SetTeamOne(gamePlayer);
+		}
+		else if (team ==  1)
+		{
+			if (one > two)
+				return false;//team full
+			else
+				SetTeamOne(gamePlayer);
+		}
+		else if (team ==  2)
+		{
+			if (two > one)
+				return false;//team full
+			else
+				SetTeamTwo(gamePlayer);
 		}
 		return true;
 		
@@ -333,12 +325,11 @@ public class spawnscript : MonoBehaviour
 	[RPC]
 	public virtual void SendName(string playerName, NetworkPlayer newPlayer)
 	{//find that pr player and assign name. update scoreboard
-		spawnscript s = this;
 		foreach (Player gamePlayer in players)
 			if (RuntimeServices.EqualityOperator(gamePlayer.gamePlayer, newPlayer))
 			{
 				gamePlayer.playerName = playerName;
-				s.UpdateScoreboard();
+				UpdateScoreboard();
 				break;
 			}
 	}
