@@ -209,8 +209,8 @@ public class DamageHandler : MonoBehaviour
     [RPC]
     public virtual void AddDestructor()
     {
-        object obj2 = this.gameObject.AddComponent(typeof(NetworkTimedObjectDestructor));
-        UnityRuntimeServices.Invoke(obj2, "SetTimeOut", new object[] { 60 }, typeof(MonoBehaviour));
+        object destructor = this.gameObject.AddComponent(typeof(NetworkTimedObjectDestructor));
+        UnityRuntimeServices.Invoke(destructor, "SetTimeOut", new object[] { 60 }, typeof(MonoBehaviour));
     }
 
     [RPC]
@@ -221,68 +221,68 @@ public class DamageHandler : MonoBehaviour
 
     public virtual void CheckStatus()
     {
-        bool flag2 = RuntimeServices.op_Member("mobile", this.damageList);
-        bool flag3 = RuntimeServices.op_Member("turret", this.damageList);
-        bool flag4 = RuntimeServices.op_Member("canshoot", this.damageList);
-        bool flag5 = RuntimeServices.op_Member("fuelleak", this.damageList);
-        bool flag6 = RuntimeServices.op_Member("righttrack", this.damageList);
-        bool flag7 = RuntimeServices.op_Member("lefttrack", this.damageList);
-        if (flag2 && this.mobile)
+        bool mobileDamaged = RuntimeServices.op_Member("mobile", this.damageList);
+        bool turretDamaged = RuntimeServices.op_Member("turret", this.damageList);
+        bool canShootDamaged = RuntimeServices.op_Member("canshoot", this.damageList);
+        bool fuelLeaking = RuntimeServices.op_Member("fuelleak", this.damageList);
+        bool rightTrackDamaged = RuntimeServices.op_Member("righttrack", this.damageList);
+        bool leftTrackDamaged = RuntimeServices.op_Member("lefttrack", this.damageList);
+        if (mobileDamaged && this.mobile)
         {
             this.mobile = false;
             this.networkView.RPC("SetStatus", RPCMode.Others, this.mobile, this.turretMobile, this.canShoot, this.fuelConsumption, this.rightTrackMobile, this.leftTrackMobile);
         }
-        else if (!flag2 && !this.mobile && (this.fuelAmount > 0f))
+        else if (!mobileDamaged && !this.mobile && (this.fuelAmount > 0f))
         {
             this.mobile = true;
             this.networkView.RPC("SetStatus", RPCMode.Others, this.mobile, this.turretMobile, this.canShoot, this.fuelConsumption, this.rightTrackMobile, this.leftTrackMobile);
         }
-        if (flag3 && this.turretMobile)
+        if (turretDamaged && this.turretMobile)
         {
             this.turretMobile = false;
             this.networkView.RPC("SetStatus", RPCMode.Others, this.mobile, this.turretMobile, this.canShoot, this.fuelConsumption, this.rightTrackMobile, this.leftTrackMobile);
         }
-        else if (!flag3 && !this.turretMobile)
+        else if (!turretDamaged && !this.turretMobile)
         {
             this.turretMobile = true;
             this.networkView.RPC("SetStatus", RPCMode.Others, this.mobile, this.turretMobile, this.canShoot, this.fuelConsumption, this.rightTrackMobile, this.leftTrackMobile);
         }
-        if (flag5 && (this.fuelConsumption == this.originalConsumption))
+        if (fuelLeaking && (this.fuelConsumption == this.originalConsumption))
         {
             this.fuelConsumption = this.originalConsumption * 3f;
             this.networkView.RPC("SetStatus", RPCMode.Others, this.mobile, this.turretMobile, this.canShoot, this.fuelConsumption, this.rightTrackMobile, this.leftTrackMobile);
         }
-        else if (!flag5 && (this.fuelConsumption != this.originalConsumption))
+        else if (!fuelLeaking && (this.fuelConsumption != this.originalConsumption))
         {
             this.fuelConsumption = this.originalConsumption;
             this.networkView.RPC("SetStatus", RPCMode.Others, this.mobile, this.turretMobile, this.canShoot, this.fuelConsumption, this.rightTrackMobile, this.leftTrackMobile);
         }
-        if (flag4 && this.canShoot)
+        if (canShootDamaged && this.canShoot)
         {
             this.canShoot = false;
             this.networkView.RPC("SetStatus", RPCMode.Others, this.mobile, this.turretMobile, this.canShoot, this.fuelConsumption, this.rightTrackMobile, this.leftTrackMobile);
         }
-        else if (!flag4 && !this.canShoot)
+        else if (!canShootDamaged && !this.canShoot)
         {
             this.canShoot = true;
             this.networkView.RPC("SetStatus", RPCMode.Others, this.mobile, this.turretMobile, this.canShoot, this.fuelConsumption, this.rightTrackMobile, this.leftTrackMobile);
         }
-        if (flag6 && this.rightTrackMobile)
+        if (rightTrackDamaged && this.rightTrackMobile)
         {
             this.rightTrackMobile = false;
             this.networkView.RPC("SetStatus", RPCMode.Others, this.mobile, this.turretMobile, this.canShoot, this.fuelConsumption, this.rightTrackMobile, this.leftTrackMobile);
         }
-        else if (!flag6 && !this.rightTrackMobile)
+        else if (!rightTrackDamaged && !this.rightTrackMobile)
         {
             this.rightTrackMobile = true;
             this.networkView.RPC("SetStatus", RPCMode.Others, this.mobile, this.turretMobile, this.canShoot, this.fuelConsumption, this.rightTrackMobile, this.leftTrackMobile);
         }
-        if (flag7 && this.leftTrackMobile)
+        if (leftTrackDamaged && this.leftTrackMobile)
         {
             this.leftTrackMobile = false;
             this.networkView.RPC("SetStatus", RPCMode.Others, this.mobile, this.turretMobile, this.canShoot, this.fuelConsumption, this.rightTrackMobile, this.leftTrackMobile);
         }
-        else if (!flag7 && !this.leftTrackMobile)
+        else if (!leftTrackDamaged && !this.leftTrackMobile)
         {
             this.leftTrackMobile = true;
             this.networkView.RPC("SetStatus", RPCMode.Others, this.mobile, this.turretMobile, this.canShoot, this.fuelConsumption, this.rightTrackMobile, this.leftTrackMobile);

@@ -118,8 +118,8 @@ public class DamageListener : MonoBehaviour
             this.handler.burnOutAt = Time.time + this.burnTime;
             this.handler.burning = true;
         }
-        Transform transform = (Transform) UnityEngine.Object.Instantiate(this.smoke, this.transform.position, this.transform.rotation);
-        transform.parent = this.transform;
+        Transform smokeInstance = (Transform) UnityEngine.Object.Instantiate(this.smoke, this.transform.position, this.transform.rotation);
+        smokeInstance.parent = this.transform;
     }
 
     [RPC]

@@ -25,10 +25,10 @@ public class Deathmatch : MonoBehaviour
 				print(player.playerName + " wins");
 				spawn.winner = player.playerName;
 				spawn.UpdateScoreboard();
-				Player[] ppp = spawn.players;
-				for (int j = 0; j < ppp.Length; j++)
+				Player[] players = spawn.players;
+				for (int j = 0; j < players.Length; j++)
 				{
-					Player p = ppp[j];
+					Player p = players[j];
 					if (p.gamePlayer != null) 
 					{
 						// Frags are reset before the tank is destroyed, so the check cannot fire

@@ -25,9 +25,9 @@ public class bullet : MonoBehaviour
 			
 			Array _hitsByDistance = this.ArrangeHitsByDistance(_hits);
 			
-			for(int hii = 0; hii < _hitsByDistance.length; hii++)
+			for(int i = 0; i < _hitsByDistance.length; i++)
 			{
-				object hit = _hitsByDistance[hii];
+				object hit = _hitsByDistance[i];
 				object armorComponent = null;
 				object armor =  null;
 				object targetVelocity = null;
@@ -43,7 +43,7 @@ public class bullet : MonoBehaviour
 				if (RuntimeServices.ToBool(RuntimeServices.InvokeBinaryOperator("op_GreaterThan", force, armor)))
 				{
 					//penetrated
-					if (!penetrated || (penetrated && hii == _hitsByDistance.length - 1))
+					if (!penetrated || (penetrated && i == _hitsByDistance.length - 1))
 						if (Network.isServer)
 							Network.Instantiate(pen, (Vector3)RuntimeServices.GetProperty(hit, "point"), this.rigidbody.rotation, 0);
 					penetrated = true;
@@ -107,9 +107,9 @@ public class bullet : MonoBehaviour
 	public virtual Array ArrangeHitsByDistance(RaycastHit[] rawHits)
 	{
 		Array new_hits = new Array();
-		foreach (RaycastHit c2 in rawHits)
+		foreach (RaycastHit rawHit in rawHits)
 		{
-			new_hits.Push(c2);
+			new_hits.Push(rawHit);
 		}
 		Array ordered_hits = new Array();
 		int hitCount = new_hits.length;

@@ -274,11 +274,11 @@ public class spawnscript : MonoBehaviour
 		int[] result = new int[2];
 		int one = 0;
 		int two = 0;
-		foreach (Player obj_ in team1)
-			if (RuntimeServices.EqualityOperator(obj_.gamePlayer, null) == false)
+		foreach (Player member in team1)
+			if (RuntimeServices.EqualityOperator(member.gamePlayer, null) == false)
 				one = one + 1;
-		foreach (Player obj_2 in team2)
-			if (RuntimeServices.EqualityOperator(obj_2.gamePlayer, null) == false)
+		foreach (Player member in team2)
+			if (RuntimeServices.EqualityOperator(member.gamePlayer, null) == false)
 				two = two + 1;
 		result[0] = one;
 		result[1] = two;
