@@ -49,7 +49,7 @@ public class GUIHandler : MonoBehaviour
         int ammoLeft = this.currentWeapon.ammo;
         string weaponName = this.currentWeapon.name;
         string loading = string.Empty;
-        string fuel = "\nFuel: " + (double)System.Math.Round(this.handler.fuelAmount, 1);
+        string fuel = "\nFuel: " + System.Math.Round(this.handler.fuelAmount, 1);
         string repairKits = "\nRepair kits: " + this.handler.repairKits;
 
         if (Time.time < this.currentWeapon.nextShot)
@@ -61,7 +61,7 @@ public class GUIHandler : MonoBehaviour
         GUILayout.Label(weaponName + ": " + ammoLeft + " " + loading + fuel + repairKits + "\nDamage:\n" + str, new GUILayoutOption[0]);
         if (this.handler.repairing)
         {
-            GUILayout.Label("Repairing... " + (double)System.Math.Round(this.handler.repairCompleteAt - Time.time), new GUILayoutOption[0]);
+            GUILayout.Label("Repairing... " + System.Math.Round(this.handler.repairCompleteAt - Time.time), new GUILayoutOption[0]);
         }
         GUILayout.EndArea();
 

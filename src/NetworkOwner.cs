@@ -11,7 +11,7 @@ public class NetworkOwner : MonoBehaviour
     public virtual void SetPlayer(NetworkPlayer player)
     {
         this.owner = player;
-        this.ownerStr = ((object) this.owner).ToString();
+        this.ownerStr = this.owner.ToString();
         this.transform.root.BroadcastMessage("OnSetOwner", SendMessageOptions.DontRequireReceiver);
     }
 

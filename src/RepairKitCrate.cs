@@ -7,7 +7,7 @@ public class RepairKitCrate : MonoBehaviour
 {
 	public virtual void OnCollisionEnter(Collision col)
 	{
-		if (RuntimeServices.ToBool(((DamageHandler)col.transform.root.GetComponent(typeof(DamageHandler)))) && Network.isServer)
+		if (RuntimeServices.ToBool(col.transform.root.GetComponent(typeof(DamageHandler))) && Network.isServer)
 		{
 			col.transform.root.BroadcastMessage("OnGotRepairKit",SendMessageOptions.DontRequireReceiver);
 			this.DestroyThis();

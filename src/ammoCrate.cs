@@ -7,9 +7,9 @@ public class ammoCrate : MonoBehaviour
 {
 	public virtual void OnCollisionEnter(Collision col)
 	{
-		if (RuntimeServices.ToBool(((DamageHandler)col.transform.root.GetComponent(typeof(DamageHandler)))) && Network.isServer)
+		if (RuntimeServices.ToBool(col.transform.root.GetComponent(typeof(DamageHandler))) && Network.isServer)
 		{
-			Weapon gun = (Weapon)RuntimeServices.Coerce(RuntimeServices.GetProperty(((TankController)col.transform.root.GetComponent(typeof(TankController)))
+			Weapon gun = (Weapon)RuntimeServices.Coerce(RuntimeServices.GetProperty(col.transform.root.GetComponent(typeof(TankController))
 				, "currentWeapon"), typeof(Weapon));
 			gun.ammo = gun.ammo + 20;
 			this.DestroyThis();
