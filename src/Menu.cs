@@ -57,7 +57,6 @@ public class Menu : MonoBehaviour
 		connectPort = PlayerPrefs.GetInt("port", 25001);
 
 		spawn = (spawnscript) GameObject.Find("code").GetComponent(typeof(spawnscript));
-		Transform camera = GameObject.Find("menuCamera").transform;
 		// Kept across level loads; Disconnect destroys it before reloading level 0 so a new one is
 		// made there.
 		DontDestroyOnLoad(this);

@@ -404,7 +404,7 @@ public class TankController : MonoBehaviour {
 
 		//set braking and motor toruqes
 		foreach(WheelCollider wc in wheelArray) {
-			float speedlimit = 2*maxSpeed/(2*3.1415927f*wc.radius) * 60;
+			float speedlimit = 2*maxSpeed/(2*Mathf.PI*wc.radius) * 60;
 			
 			if (wc.rpm < speedlimit || leftTorque < 0) {
 				if(wc.rpm > speedlimit*-1 || leftTorque > 0) {
@@ -426,7 +426,7 @@ public class TankController : MonoBehaviour {
 		
 		//set braking and motor torques
 		foreach(WheelCollider wc in wheelArray2) {
-			float speedlimit = 2*maxSpeed/(2*3.1415927f*wc.radius) * 60;
+			float speedlimit = 2*maxSpeed/(2*Mathf.PI*wc.radius) * 60;
 			
 			if(wc.rpm < speedlimit || rightTorque < 0) {
 				if(wc.rpm > speedlimit*-1 || rightTorque > 0) {

@@ -199,7 +199,6 @@ public class spawnscript : MonoBehaviour
 				stop = true;
 		}
 		//spawn tank
-		int player = UnityBuiltins.parseInt(RuntimeServices.op_Addition(newPlayer, string.Empty));
 		Transform newInstance = (Transform)RuntimeServices.Coerce(Network.Instantiate(playerPrefab, spawn.position, spawn.rotation, 0), typeof(Transform));
 		foreach (Player gamePlayer2 in players)
 			if (RuntimeServices.EqualityOperator(gamePlayer2.gamePlayer, newPlayer))

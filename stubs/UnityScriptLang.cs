@@ -54,9 +54,4 @@ namespace UnityScript.Lang
 	{
 		public static int get_length(System.Array array) { return array.Length; }
 	}
-
-	public static class UnityBuiltins
-	{
-		public static int parseInt(string value) { return int.Parse(value); }
-	}
 }
